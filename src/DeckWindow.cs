@@ -9,6 +9,8 @@ using BepInEx.Logging;
 
 namespace OnionQOL
 {
+    public enum DeckWindowMode { Deck, DrawPile }
+
     /// <summary>
     /// 完整牌组/抽牌堆查看窗口（直接生成 3D 卡牌，经渲染纹理显示在 UI 上）。
     /// </summary>
@@ -673,7 +675,7 @@ namespace OnionQOL
                 if (FontReplacementData.instance != null)
                 {
                     var entry = FontReplacementData.instance.languageFontReplacements.Find(
-                        x => x.languages.Contains(Language.SimpleChinese));
+                        x => x.languages.Contains(Language.ChineseSimplified));
                     if (entry != null && entry.fontReplacements != null && entry.fontReplacements.Count > 0)
                     {
                         var preferred = entry.fontReplacements[0].Font;

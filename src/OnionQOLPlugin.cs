@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace OnionQOL
 {
+    public enum BindingTarget { Deck, DrawPile, Settings }
+
     [BepInPlugin(GUID, PluginDisplayName, PluginVersion)]
     public class OnionQOLPlugin : BaseUnityPlugin
     {

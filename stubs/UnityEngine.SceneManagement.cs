@@ -1,0 +1,29 @@
+// Stand-in for Unity's scene manager (UnityEngine.SceneManagement) and the EventSystems namespace
+// that the plug-in imports. Loading a scene destroys every root object not kept by DontDestroyOnLoad.
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; internal set; }
+    }
+
+    public static class SceneManager
+    {
+        private static Scene active = new Scene { name = "Main" };
+
+        public static Scene GetActiveScene() => active;
+
+        public static void LoadScene(string sceneName)
+        {
+            Engine.LoadScene(true);
+            active = new Scene { name = sceneName };
+        }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class EventSystem : MonoBehaviour
+    {
+    }
+}
