@@ -383,7 +383,7 @@ namespace OnionQOL
             int cardsInRow = rowIndex == numRows - 1 ? numCards - (rowIndex * cardsPerRow) : cardsPerRow;
             float cardSpacing = arrayWidth / (float)cardsInRow;
             float cardCenterX = leftAnchor + cardSpacing * 0.5f;
-            float cardX = cardCenterX + cardSpacing * (cardIndex % cardsInRow);
+            float cardX = cardCenterX + cardSpacing * (cardIndex - rowIndex * cardsPerRow);
             // t maps a card's offset from the row start onto -1..1; for card 3 above t is 0.3 * 2
             // - 1 = -0.4, giving zRot 4.4 degrees with curveFactor 1.
             float t = Mathf.Abs(cardX - cardCenterX) / arrayWidth;

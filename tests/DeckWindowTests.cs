@@ -128,6 +128,9 @@ namespace OnionQOL.Tests
             var rows = Object.FindObjectsOfType<SelectableCard>().GroupBy(c => System.Math.Round(c.transform.localPosition.z)).OrderBy(r => r.Key).ToList();
             Assert.Equal(new[] { -1.0, 1.0 }, rows.Select(r => r.Key));
             Assert.Equal(new[] { 5, 6 }, rows.Select(r => r.Count()));
+            // Each row keeps the deck's order from left to right.
+            foreach (var row in rows)
+                Assert.Equal(row.OrderBy(c => c.name.Length).ThenBy(c => c.name), row.OrderBy(c => c.transform.localPosition.x));
         }
     }
 }
