@@ -231,8 +231,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
-
         public bool Contains(Vector2 point) =>
             point.x >= x && point.x <= x + width && point.y >= y && point.y <= y + height;
     }
