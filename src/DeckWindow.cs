@@ -213,10 +213,6 @@ namespace OnionQOL
         {
             if (layoutLoaded)
                 return;
-            // Set before reading, so the lookup runs once per process. The values read then, or
-            // the defaults if DeckReviewSequencer was absent, stay for every later window, and a
-            // null cardPrefab from that call makes every later Build close early.
-            layoutLoaded = true;
 
             try
             {
@@ -237,6 +233,9 @@ namespace OnionQOL
 
                 var prefabField = AccessTools.Field(typeof(SelectableCardArray), "selectableCardPrefab");
                 cardPrefab = prefabField != null ? prefabField.GetValue(array) as GameObject : null;
+                // Set only once the prefab is found, so a window opened where DeckReviewSequencer
+                // is absent leaves the lookup to a later one; the values read then stay.
+                layoutLoaded = cardPrefab != null;
 
                 maxRows = ReadInt(array, "maxRows", maxRows);
                 maxCardsPerRow = ReadInt(array, "maxCardsPerRow", maxCardsPerRow);

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using DiskCardGame;
 using UnityEngine;
@@ -83,6 +84,19 @@ namespace OnionQOL.Tests
                 Do("key " + open, "key D");
                 Assert.Equal(1f, InputButtons.GetAxis());
             }
+        }
+
+        [Fact]
+        public void AFirstOpenInASceneWithoutTheDeckReviewSequencerLeavesLaterOpensWorking()
+        {
+            // As at the process's first window: no layout read yet.
+            typeof(DeckWindow).GetField("layoutLoaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(DeckWindow).GetField("cardPrefab", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Object.Destroy(DeckReviewSequencer.Instance.gameObject);
+            Do("enter 0", "key E");
+            Assert.True(DeckWindow.Instance == null);
+
+            Assert.Equal(7, CardCount(Do("scene Part1", "enter 0", "key E")));
         }
 
         [Fact]
