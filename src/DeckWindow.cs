@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using HarmonyLib;
 using DiskCardGame;
-using BepInEx.Logging;
 
 namespace OnionQOL
 {

@@ -1,5 +1,5 @@
 // Stand-in for Unity's input, time, cursor and built-in resources (UnityEngine: KeyCode, Input,
-// Time, Cursor, Resources, Font, Random). Input answers from what the host fed the current frame.
+// Time, Cursor, Resources, Font). Input answers from what the host fed the current frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -207,10 +207,5 @@ namespace UnityEngine
                 builtin[path] = resource = new T { name = path };
             return (T)resource;
         }
-    }
-
-    // Named by the plug-in's using alias only; it draws no numbers.
-    public static class Random
-    {
     }
 }

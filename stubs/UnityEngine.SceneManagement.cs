@@ -1,5 +1,5 @@
-// Stand-in for Unity's scene manager (UnityEngine.SceneManagement) and the EventSystems namespace
-// that the plug-in imports. Loading a scene destroys every root object not kept by DontDestroyOnLoad.
+// Stand-in for Unity's scene manager (UnityEngine.SceneManagement). Loading a scene destroys every root
+// object not kept by DontDestroyOnLoad.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
@@ -18,12 +18,5 @@ namespace UnityEngine.SceneManagement
             Engine.LoadScene(true);
             active = new Scene { name = sceneName };
         }
-    }
-}
-
-namespace UnityEngine.EventSystems
-{
-    public class EventSystem : MonoBehaviour
-    {
     }
 }
