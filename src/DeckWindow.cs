@@ -379,7 +379,7 @@ namespace OnionQOL
             // spacing is 0.7, card 0 sits at x = -2.9 and card 3 at x = -0.8.
             int rowIndex = Mathf.Min(numRows - 1, Mathf.FloorToInt((float)cardIndex / cardsPerRow));
             int cardsInRow = rowIndex == numRows - 1 ? numCards - (rowIndex * cardsPerRow) : cardsPerRow;
-            float cardSpacing = arrayWidth / (float)cardsInRow;
+            float cardSpacing = arrayWidth / cardsInRow;
             float cardCenterX = leftAnchor + cardSpacing * 0.5f;
             float cardX = cardCenterX + cardSpacing * (cardIndex - rowIndex * cardsPerRow);
             // t maps a card's offset from the row start onto -1..1; for card 3 above t is 0.3 * 2
@@ -387,13 +387,13 @@ namespace OnionQOL
             float t = Mathf.Abs(cardX - cardCenterX) / arrayWidth;
             t = t * 2f - 1f;
             float zRot = t * -11f * curveFactor;
-            float rowOffset = rowSpacing * (float)rowIndex;
+            float rowOffset = rowSpacing * rowIndex;
             // Rows are centered on z = 0 (two rows at spacing 2 land at -1 and +1), and cards with
             // larger |t| move toward -z by up to 0.25 * curveFactor.
-            float depth = -rowSpacing * (float)(numRows - 1) * 0.5f + rowOffset + 0.25f * (-Mathf.Abs(t)) * curveFactor;
+            float depth = -rowSpacing * (numRows - 1) * 0.5f + rowOffset + 0.25f * (-Mathf.Abs(t)) * curveFactor;
             // Each later card sits 0.00015 higher and the last one is at 0.01; with 20 cards, card
             // 0 is at 0.00715. This stacks overlapping cards in index order.
-            float height = 0.01f - 0.00015f * (float)(numCards - 1 - cardIndex);
+            float height = 0.01f - 0.00015f * (numCards - 1 - cardIndex);
             return new Vector4(cardX, height, depth, zRot);
         }
 
@@ -525,9 +525,8 @@ namespace OnionQOL
             deckRt.sizeDelta = new Vector2(1760f, 990f);
             rawRect = deckRt;
 
-            Text hint = CreateText("Hint", uiRoot.transform, font, 30, "[" + CloseKey() + "] 关闭");
-            hintText = hint;
-            RectTransform hintRt = hint.rectTransform;
+            hintText = CreateText("Hint", uiRoot.transform, font, 30, "[" + CloseKey() + "] 关闭");
+            RectTransform hintRt = hintText.rectTransform;
             hintRt.anchorMin = new Vector2(0.5f, 0f);
             hintRt.anchorMax = new Vector2(0.5f, 0f);
             hintRt.pivot = new Vector2(0.5f, 0f);

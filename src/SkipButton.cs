@@ -15,9 +15,9 @@ namespace OnionQOL
     {
         private static SkipButton current;
 
-        private DiskCardGame.CardChoicesSequencer sequence;
-        private DiskCardGame.GainConsumablesSequencer consumables;
-        private DiskCardGame.BuyPeltsSequencer buyPelts;
+        private CardChoicesSequencer sequence;
+        private GainConsumablesSequencer consumables;
+        private BuyPeltsSequencer buyPelts;
 
         private GameObject uiRoot;
         private RectTransform buttonRect;
@@ -93,7 +93,7 @@ namespace OnionQOL
                 // A boulder sequencer is passed as a CardChoicesSequencer and stored in the
                 // sequence field. Skip later tells it apart from a card choice by a type test.
                 current = Create(
-                    sequencer ?? (CardChoicesSequencer)boulderSequence,
+                    sequencer ?? boulderSequence,
                     buySequence,
                     consumablesSequence,
                     currentData
