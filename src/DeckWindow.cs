@@ -47,7 +47,7 @@ namespace OnionQOL
         private Text encyclopediaTitle;         // 右键查询百科
         private Text encyclopediaBody;          // 右键查询百科
         private ViewLockState cachedLockState;  // 缓存打开窗口前的原版输入锁定值
-        private bool restoredLockOnce;          // 输入状态恢复
+        private bool lockRestorePending;        // 输入状态恢复
 
         // ========== 窗口打开时的场景状态 ==========
         private string openedScene = string.Empty;
@@ -94,7 +94,7 @@ namespace OnionQOL
             if (Instance == null)
                 return;
             // Teardown runs here and again from OnDestroy once Destroy takes effect, so every step
-            // in it must tolerate a second call: restoredLockOnce stops a second input restore,
+            // in it must tolerate a second call: lockRestorePending stops a second input restore,
             // and the other steps null-check.
             Instance.Teardown();
             UnityEngine.Object.Destroy(Instance.gameObject);
@@ -333,14 +333,14 @@ namespace OnionQOL
         {
             try
             {
-                var amr = cardGo.GetComponentsInChildren<Renderer>(true);
-                for (int r = 0; r < amr.Length; r++)
+                var renderers = cardGo.GetComponentsInChildren<Renderer>(true);
+                for (int r = 0; r < renderers.Length; r++)
                 {
-                    var mr = amr[r];
-                    if (mr == null) continue;
+                    var renderer = renderers[r];
+                    if (renderer == null) continue;
                     // Reading materials gives this renderer its own material instances, so the
                     // queue change stays on this card.
-                    var mats = mr.materials;
+                    var mats = renderer.materials;
                     for (int k = 0; k < mats.Length; k++)
                         if (mats[k] != null) mats[k].renderQueue = queue;
                 }
@@ -699,7 +699,7 @@ namespace OnionQOL
                     // this throws or there is no controller, no restore happens.
                     cachedLockState = view.Controller.LockState;
                     view.Controller.LockState = ViewLockState.Locked;
-                    restoredLockOnce = true;
+                    lockRestorePending = true;
                 }
             }
             catch (Exception e)
@@ -713,11 +713,11 @@ namespace OnionQOL
         {
             try
             {
-                if (!restoredLockOnce)
+                if (!lockRestorePending)
                     return;
                 // The flag is cleared before the view is touched, so the restore runs at most
                 // once, even if it throws.
-                restoredLockOnce = false;
+                lockRestorePending = false;
                 var view = ViewManager.Instance;
                 if (view != null && view.Controller != null)
                     view.Controller.LockState = cachedLockState;
